@@ -57,12 +57,12 @@ public sealed record ClipboardPayload
             {
                 return ContentKind.RichText;
             }
-            // Link only when the whole trimmed text is one absolute http or https URI. Other
-            // schemes count as PlainText.
+            // Url only when the whole trimmed text is one absolute http or https URI. Other
+            // schemes count as Text.
             return Uri.TryCreate(Text.Trim(), UriKind.Absolute, out Uri? uri) &&
                 (uri.Scheme == "https" || uri.Scheme == "http")
-                    ? ContentKind.Link
-                    : ContentKind.PlainText;
+                    ? ContentKind.Url
+                    : ContentKind.Text;
         }
     }
 
