@@ -67,7 +67,7 @@ public sealed class SearchTests
 
         async Task<Guid[]> Ids(SearchFilter filter) => [.. (await Query(items, "", filter)).Hits.Select(x => x.Id)];
 
-        Assert.Equal([text.Id, url.Id], (await Ids(new SearchFilter(ContentKind.Text))).Order());
+        Assert.Equal([url.Id, text.Id], await Ids(new SearchFilter(ContentKind.Text)));
         Assert.Equal([image.Id], await Ids(new SearchFilter(ContentKind.Image)));
         Assert.Equal([url.Id], await Ids(new SearchFilter(ContentKind.Url)));
         Assert.Equal([image.Id, url.Id], await Ids(new SearchFilter(SavedOnly: true)));
