@@ -3,6 +3,13 @@ using Buffer.Core.Diagnostics;
 
 namespace Buffer.Transfer;
 
+/// <summary>The two file moves that publish a verified export.</summary>
+public interface IAtomicFileOperations
+{
+    void Replace(string temporary, string target);
+    void MoveNew(string temporary, string target);
+}
+
 public sealed class AtomicFileOperations : IAtomicFileOperations
 {
     public void Replace(string temporary, string target) => File.Replace(temporary, target, null);

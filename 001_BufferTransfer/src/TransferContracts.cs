@@ -167,7 +167,7 @@ public sealed class XlsxExporter
         // Ordinal keys. Timestamps are UTC round-trip strings with invariant culture, and a
         // missing lastUsedAt becomes an empty string.
         var metadata = new Dictionary<string, string>(StringComparer.Ordinal)
-        {["kind"] = item.Kind switch { ContentKind.Image => "Изображение", ContentKind.RichText => "Форматированный текст", ContentKind.Link => "Ссылка", ContentKind.Files => "Файлы", _ => "Текст" },
+        {["kind"] = item.Kind switch { ContentKind.Image => "Изображение", ContentKind.RichText => "Форматированный текст", ContentKind.Url => "Ссылка", ContentKind.Files => "Файлы", _ => "Текст" },
          ["source"] = item.Content.Source ?? "", ["createdAt"] = item.CreatedAt.ToUniversalTime().ToString("O", System.Globalization.CultureInfo.InvariantCulture), ["lastCopiedAt"] = item.LastCopiedAt.ToUniversalTime().ToString("O", System.Globalization.CultureInfo.InvariantCulture), ["lastUsedAt"] = item.LastUsedAt?.ToUniversalTime().ToString("O", System.Globalization.CultureInfo.InvariantCulture) ?? "",
          ["saved"] = item.IsSaved ? "Да" : "Нет", ["pinned"] = item.IsPinned ? "Да" : "Нет", ["copyCount"] = item.CopyCount.ToString(System.Globalization.CultureInfo.InvariantCulture), ["useCount"] = item.UseCount.ToString(System.Globalization.CultureInfo.InvariantCulture), ["files"] = files.Count == 0 ? "" : $"{files.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)} файлов; содержимое внешних файлов не вложено" };
         // Only the first PNG is used. With no PNG, the data is null and the size is 0 by 0.

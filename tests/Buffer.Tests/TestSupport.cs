@@ -80,6 +80,9 @@ internal static class Data
         MaxManagedBackupBytes = 100_000_000
     };
 
+    /// <summary>Stands in for the Windows image decoder: the structural PNG check only.</summary>
+    public static void ValidateImage(ClipboardFormatData png) => ContentPolicy.Validate(new ClipboardPayload { Representations = [png] }, Limits());
+
     public static ClipboardPayload Files(params string[] paths) => new()
     {
         Representations = [new ClipboardFormatData(PayloadFormats.Files, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(paths))]
