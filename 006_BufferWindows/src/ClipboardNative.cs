@@ -5,6 +5,10 @@ using System.IO;
 
 namespace Buffer.Windows;
 
+/// <summary>
+/// One clipboard format as read: its id, its name and its raw bytes.
+/// </summary>
+public sealed record NativeClipboardFormatData(uint FormatId, string FormatName, byte[] Data);
 public sealed record NativeClipboardSnapshot(uint Sequence, nint Owner, IReadOnlyList<NativeClipboardFormatData> Formats);
 /// <summary>
 /// Null flags mean the format was not on the clipboard.
