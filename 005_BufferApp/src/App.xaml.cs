@@ -7,10 +7,7 @@ using System.Windows;
 using System.Text.Json;
 using System.Diagnostics;
 using Buffer.Core;
-using Buffer.Core.ClipboardFormats;
 using Buffer.Core.Diagnostics;
-using Buffer.Core.HotKeys;
-using Buffer.Core.UI;
 using Buffer.App.Services;
 using Buffer.Storage;
 using Buffer.Transfer;
@@ -56,7 +53,7 @@ public partial class App : Application
             var window = new MainWindow(Options, settings); MainWindow = window; _window = window;
             // Signals from another instance are queued onto the UI thread through the dispatcher,
             // whatever thread they arrive on.
-            _instance.Listen(() => Dispatcher.BeginInvoke(window.ShowPanel));
+            _instance.Listen(() => Dispatcher.BeginInvoke(() => window.ShowPanel()));
             _instance.ListenForExit(() => Dispatcher.BeginInvoke(() => window.ExitApplication(0, true)));
             // Subscribed before Show so ContentRendered cannot fire before the handler exists.
             if (Options.ProbeStartup)
@@ -145,7 +142,7 @@ public partial class App : Application
                     _testController.Start();
                 }
                 else if (_host?.IsReady != true && _recovery is not null)
-                    await HandleApplicationActionAsync(new UiActionRequest("recover"));
+                    await HandleApplicationActionAsync(new UiActionRequest("recover", ""));
             }
         }
         catch (Exception ex)
@@ -241,9 +238,10 @@ public partial class App : Application
             // Throwing here sends control to the rollback below instead of leaving a host that is
             // not ready.
             if (_host?.IsReady != true) throw new InvalidDataException("recovery.reopen_failed");
-            // Items get new IDs. expectedVersion makes the import fail if the store changed in the
-            // meantime.
-            await _host.Store.ImportAsync(snapshot.Items, preserveIds: false, expectedVersion: _host.Store.Version);
+            // A merge: items already in the restored library are joined by content, and an id that
+            // is taken gets a new one. expectedVersion makes the import fail if the store changed in
+            // the meantime.
+            await _host.Store.ImportAsync(snapshot.Items, replace: false, expectedVersion: _host.Store.Version);
             // The platform starts only after the import, so no new clipboard entries mix with the
             // import.
             _host.StartPlatform();
@@ -278,7 +276,7 @@ public partial class App : Application
                 {
                     var backup = restored ?? pre;
                     if (backup is not null)
-                        await _host.Store.ImportAsync(backup.Items, preserveIds: false, expectedVersion: _host.Store.Version);
+                        await _host.Store.ImportAsync(backup.Items, replace: false, expectedVersion: _host.Store.Version);
                     _host.StartPlatform();
                 }
             }

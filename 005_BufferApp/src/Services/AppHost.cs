@@ -8,6 +8,7 @@ using Buffer.Core.Diagnostics;
 using Buffer.Search;
 using Buffer.Storage;
 using Buffer.Windows;
+using EventLog = Buffer.Core.Diagnostics.EventLog;
 
 namespace Buffer.App.Services;
 

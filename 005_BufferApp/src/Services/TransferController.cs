@@ -272,7 +272,7 @@ internal sealed class TransferController : IDisposable
             {
                 "image" => ContentKind.Image,
                 "files" => ContentKind.Files,
-                "text" => ContentKind.Plain,
+                "text" => ContentKind.Text,
                 _ => null
             };
             // A PeriodDays of zero or less means no date limit; 7 keeps items since UtcNow minus
