@@ -19,9 +19,7 @@ internal static class ClipboardImageCodec
     /// <summary>A bottom-up 32-bit CF_DIBV5 with an alpha mask, for programs that do not read PNG.</summary>
     public static byte[] ToDibV5(ClipboardFormatData png, ResourceLimits limits)
     {
-        CheckPixels(png.Width, png.Height, limits, "clipboard.limit_exceeded");
-        var frame = Decode(new PngBitmapDecoder(new MemoryStream(png.Data, false), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad));
-        if (frame.PixelWidth != png.Width || frame.PixelHeight != png.Height) throw new InvalidDataException(ContentPolicy.Codes.PngDimensions);
+        var frame = DecodePng(png, limits, "clipboard.limit_exceeded", BitmapCacheOption.OnLoad);
         var pixels = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
         var stride = checked(png.Width * 4);
         var image = new byte[checked(stride * png.Height)];
@@ -86,6 +84,18 @@ internal static class ClipboardImageCodec
         if ((long)width * height > limits.MaxDecodedPixels) throw new InvalidDataException(code);
     }
 
+    /// <summary>
+    /// The PNG's first frame, after its declared size passed MaxDecodedPixels; the decoded size must
+    /// equal the declared one.
+    /// </summary>
+    internal static BitmapSource DecodePng(ClipboardFormatData png, ResourceLimits limits, string pixelLimitCode, BitmapCacheOption cache)
+    {
+        CheckPixels(png.Width, png.Height, limits, pixelLimitCode);
+        var frame = Decode(new PngBitmapDecoder(new MemoryStream(png.Data, false), BitmapCreateOptions.PreservePixelFormat, cache));
+        if (frame.PixelWidth != png.Width || frame.PixelHeight != png.Height) throw new InvalidDataException(ContentPolicy.Codes.PngDimensions);
+        return frame;
+    }
+
     /// <summary>The first frame; a stream the codec refuses becomes InvalidDataException.</summary>
     internal static BitmapSource Decode(BitmapDecoder decoder)
     {
@@ -101,11 +111,9 @@ public static class NativeImageValidator
     public static void ValidatePng(ClipboardFormatData png, ResourceLimits limits)
     {
         if (png.Format != PayloadFormats.Png) throw new InvalidDataException(ContentPolicy.Codes.FormatUnsupported);
-        ClipboardImageCodec.CheckPixels(png.Width, png.Height, limits, ContentPolicy.Codes.PngPixelLimit);
+        var frame = ClipboardImageCodec.DecodePng(png, limits, ContentPolicy.Codes.PngPixelLimit, BitmapCacheOption.None);
         try
         {
-            var frame = ClipboardImageCodec.Decode(new PngBitmapDecoder(new MemoryStream(png.Data, false), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.None));
-            if (frame.PixelWidth != png.Width || frame.PixelHeight != png.Height) throw new InvalidDataException(ContentPolicy.Codes.PngDimensions);
             // Every row is copied out, so a stream that is damaged past its header fails here.
             var stride = checked((frame.PixelWidth * frame.Format.BitsPerPixel + 7) / 8);
             var row = new byte[stride];

@@ -36,9 +36,10 @@ public sealed partial class ClipboardService
             if (_hooks?.AllowedSourceExecutable is { } allowed && !string.Equals(path, allowed, StringComparison.OrdinalIgnoreCase))
             { Skip("capture.test_source_not_allowed"); return; }
             uint html = ClipboardNative.Html, rtf = ClipboardNative.Rtf, png = ClipboardNative.Png, marker = ClipboardNative.OperationMarker;
-            var allowedFormats = new HashSet<uint> { ClipboardNative.UnicodeText, html, rtf, png, ClipboardNative.Dib, ClipboardNative.DibV5, ClipboardNative.FileDrop, marker, ClipboardNative.ExcludeFromMonitor, ClipboardNative.CanIncludeInHistory };
+            // The privacy flags were read above for this same sequence, which ReadExpected checks
+            // again, so they are not read twice.
+            var allowedFormats = new HashSet<uint> { ClipboardNative.UnicodeText, html, rtf, png, ClipboardNative.Dib, ClipboardNative.DibV5, ClipboardNative.FileDrop, marker };
             var snapshot = ClipboardNative.ReadExpected(listener.Handle, owner, sequence, allowedFormats, (int)Math.Min(_limits.MaxObjectBytes, int.MaxValue), _limits.CaptureAttempts, _limits.CaptureDelayMilliseconds);
-            if (ClipboardNative.PrivacyRejection(snapshot) is { } privacy) { Skip(privacy); return; }
             byte[]? Read(uint format) => snapshot.Formats.FirstOrDefault(x => x.FormatId == format)?.Data;
             if (Read(marker) is { } operation && Encoding.ASCII.GetString(TrimTrailingZeros(operation)) == _ownOperation.ToString("N")) { Skip("capture.own_write"); return; }
             var representations = new List<ClipboardFormatData>();

@@ -23,7 +23,8 @@ public sealed partial class EventLog
             long redacted = 0;
             if (!SafeValues.Contains(outcome)) { outcome = "unknown"; redacted++; }
             if (reasonCode is not null && !Reasons.Contains(reasonCode)) { reasonCode = "diagnostics.redacted"; redacted++; }
-            var allowed = Schemas.TryGetValue(eventName, out var names) ? names : [];
+            var known = Schemas.TryGetValue(eventName, out var names);
+            var allowed = names ?? [];
             var kept = new Dictionary<string, object?>(StringComparer.Ordinal);
             foreach (var (name, value) in fields ?? new Dictionary<string, object?>())
             {
@@ -54,7 +55,7 @@ public sealed partial class EventLog
             var entry = JsonSerializer.SerializeToElement(new Dictionary<string, object?>
             {
                 ["time"] = DateTimeOffset.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
-                ["event"] = Schemas.ContainsKey(eventName) ? eventName : "unknown",
+                ["event"] = known ? eventName : "unknown",
                 ["outcome"] = outcome,
                 ["reason"] = reasonCode,
                 ["fields"] = kept
