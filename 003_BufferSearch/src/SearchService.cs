@@ -92,8 +92,8 @@ public sealed class SearchService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var item = row.Item;
-            // A Text filter also admits Url items.
-            if (filter.Kind is { } kind && item.Kind != kind && !(kind == ContentKind.Text && item.Kind is ContentKind.Url))
+            // A Text filter also admits RichText and Url items.
+            if (filter.Kind is { } kind && item.Kind != kind && !(kind == ContentKind.Text && item.Kind is ContentKind.RichText or ContentKind.Url))
                 continue;
             // && binds tighter than ||, so each flag pairs with its own state.
             if (filter.SavedOnly && !item.IsSaved || filter.PinnedOnly && !item.IsPinned)

@@ -63,11 +63,12 @@ public sealed class SearchTests
         var url = Item("https://example.com/a", saved: true, source: "Edge");
         var image = Item("", content: Data.Image(), pinned: true);
         var files = Item("", content: Data.Files(@"C:\docs\a.txt"), daysAgo: 2);
-        HistoryItem[] items = [text, url, image, files];
+        var rich = Item("", content: new() { Representations = [new(PayloadFormats.Text, "bold"u8.ToArray()), new(PayloadFormats.Html, "<b>bold</b>"u8.ToArray())] }, daysAgo: 5);
+        HistoryItem[] items = [text, url, image, files, rich];
 
         async Task<Guid[]> Ids(SearchFilter filter) => [.. (await Query(items, "", filter)).Hits.Select(x => x.Id)];
 
-        Assert.Equal([url.Id, text.Id], await Ids(new SearchFilter(ContentKind.Text)));
+        Assert.Equal([url.Id, rich.Id, text.Id], await Ids(new SearchFilter(ContentKind.Text)));
         Assert.Equal([image.Id], await Ids(new SearchFilter(ContentKind.Image)));
         Assert.Equal([url.Id], await Ids(new SearchFilter(ContentKind.Url)));
         Assert.Equal([image.Id, url.Id], await Ids(new SearchFilter(SavedOnly: true)));

@@ -9,7 +9,7 @@ internal static class ProfileFiles
     private static readonly FrozenSet<string> ManagedNames = new[]
     {
         "library.sqlite3", "library.sqlite3-wal", "library.sqlite3-shm", "library.initialized",
-        "key.dpapi", "ui-settings.json", "ui-settings.json.tmp", "resource-limits.json", "resource-limits.json.tmp",
+        "key.dpapi", "ui-settings.json", "ui-settings.json.tmp", "notes.dpapi", "notes.dpapi.tmp", "resource-limits.json", "resource-limits.json.tmp",
         "export-journal.dpapi", "recovery-journal.dpapi", "activation.request", "profile.owner"
     }.ToFrozenSet(StringComparer.OrdinalIgnoreCase);
 
