@@ -47,7 +47,10 @@ internal static class ClipboardImageCodec
         return dib;
     }
 
-    /// <summary>A CF_DIB or CF_DIBV5 turned into PNG with its decoded size.</summary>
+    /// <summary>
+    /// A CF_DIB turned into PNG with its decoded size. The fourth byte of a 32-bit CF_DIB is
+    /// padding that many programs leave undefined, so those pixels are taken as opaque.
+    /// </summary>
     public static ClipboardFormatData ToPng(byte[] dib, ResourceLimits limits)
     {
         if (dib.Length < 40) throw new InvalidDataException("capture.read_failed");
@@ -70,6 +73,7 @@ internal static class ClipboardImageCodec
         BinaryPrimitives.WriteInt32LittleEndian(file.AsSpan(10), checked((int)offset));
         dib.CopyTo(file, FileHeaderSize);
         var frame = Decode(new BmpBitmapDecoder(new MemoryStream(file, false), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad));
+        if (bitCount == 32) frame = new FormatConvertedBitmap(frame, PixelFormats.Bgr32, null, 0);
         CheckPixels(frame.PixelWidth, frame.PixelHeight, limits, "capture.limit_exceeded");
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(frame));

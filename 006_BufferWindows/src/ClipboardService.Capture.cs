@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.ComponentModel;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Buffer.Core;
@@ -29,25 +30,31 @@ public sealed partial class ClipboardService
             var metadata = ClipboardNative.InspectExpected(listener.Handle, owner, sequence, _limits.CaptureAttempts, _limits.CaptureDelayMilliseconds);
             if (metadata.ExcludedFromMonitor) { Skip("privacy.excluded_from_monitor"); return; }
             if (metadata.IncludeInHistory == false) { Skip("privacy.history_forbidden"); return; }
-            var (name, path) = _hooks?.UnknownSource == true ? (null, null) : ReadSource(owner);
+            var (name, path) = ReadSource(owner);
+            // The fixture is checked against the real source; only then may the test flag mask it.
+            if (_hooks?.AllowedSourceExecutable is { } allowed && !string.Equals(path, allowed, StringComparison.OrdinalIgnoreCase))
+            { Skip("capture.test_source_not_allowed"); return; }
+            if (_hooks?.UnknownSource == true) (name, path) = (null, null);
             if (name is not null && settings.ExcludedExecutables.Any(x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase) || string.Equals(x, Path.GetFileName(path), StringComparison.OrdinalIgnoreCase)))
             { Skip("capture.excluded"); return; }
             if (name is null && settings.RejectUnknownSource) { Skip("capture.unknown_source"); return; }
-            if (_hooks?.AllowedSourceExecutable is { } allowed && !string.Equals(path, allowed, StringComparison.OrdinalIgnoreCase))
-            { Skip("capture.test_source_not_allowed"); return; }
             uint html = ClipboardNative.Html, rtf = ClipboardNative.Rtf, png = ClipboardNative.Png, marker = ClipboardNative.OperationMarker;
             // The privacy flags were read above for this same sequence, which ReadExpected checks
-            // again, so they are not read twice.
-            var allowedFormats = new HashSet<uint> { ClipboardNative.UnicodeText, html, rtf, png, ClipboardNative.Dib, ClipboardNative.DibV5, ClipboardNative.FileDrop, marker };
+            // again, so they are not read twice. One image format is read, PNG where listed, else
+            // CF_DIB, so that a large bitmap and the copies Windows makes of it are not summed.
+            var image = metadata.Formats.Contains(png) ? png : ClipboardNative.Dib;
+            var allowedFormats = new HashSet<uint> { ClipboardNative.UnicodeText, html, rtf, image, ClipboardNative.FileDrop, marker };
             var snapshot = ClipboardNative.ReadExpected(listener.Handle, owner, sequence, allowedFormats, (int)Math.Min(_limits.MaxObjectBytes, int.MaxValue), _limits.CaptureAttempts, _limits.CaptureDelayMilliseconds);
             byte[]? Read(uint format) => snapshot.Formats.FirstOrDefault(x => x.FormatId == format)?.Data;
             if (Read(marker) is { } operation && Encoding.ASCII.GetString(TrimTrailingZeros(operation)) == _ownOperation.ToString("N")) { Skip("capture.own_write"); return; }
             var representations = new List<ClipboardFormatData>();
             if (Read(ClipboardNative.UnicodeText) is { } unicode)
             {
-                var text = StrictUnicode.GetString(unicode, 0, unicode.Length & ~1);
-                var end = text.IndexOf('\0');
-                representations.Add(new(PayloadFormats.Text, StrictUtf8.GetBytes(end < 0 ? text : text[..end])));
+                // The block is rounded up past its terminator, so it is cut at the first NUL
+                // character before the strict decoder sees the bytes after it.
+                var units = MemoryMarshal.Cast<byte, char>(unicode.AsSpan(0, unicode.Length & ~1));
+                var end = units.IndexOf('\0');
+                representations.Add(new(PayloadFormats.Text, StrictUtf8.GetBytes(StrictUnicode.GetString(unicode, 0, (end < 0 ? units.Length : end) * 2))));
             }
             if (Read(html) is { } htmlBytes) representations.Add(new(PayloadFormats.Html, ClipboardTextTransport.Html(htmlBytes)));
             if (Read(rtf) is { } rtfBytes) representations.Add(new(PayloadFormats.Rtf, StrictUtf8.GetBytes(Encoding.Latin1.GetString(ClipboardTextTransport.Rtf(rtfBytes)))));
@@ -56,7 +63,7 @@ public sealed partial class ClipboardService
                 if (pngBytes.Length < 24) throw new InvalidDataException("capture.read_failed");
                 representations.Add(new(PayloadFormats.Png, PngWithoutPadding(pngBytes), BinaryPrimitives.ReadInt32BigEndian(pngBytes.AsSpan(16, 4)), BinaryPrimitives.ReadInt32BigEndian(pngBytes.AsSpan(20, 4))));
             }
-            else if ((Read(ClipboardNative.DibV5) ?? Read(ClipboardNative.Dib)) is { } dib) representations.Add(ClipboardImageCodec.ToPng(dib, _limits));
+            else if (Read(ClipboardNative.Dib) is { } dib) representations.Add(ClipboardImageCodec.ToPng(dib, _limits));
             if (Read(ClipboardNative.FileDrop) is { } drop) representations.Add(new(PayloadFormats.Files, JsonSerializer.SerializeToUtf8Bytes(ReadPaths(drop))));
             if (representations.Count == 0) { Skip("capture.unsupported"); return; }
             var payload = new ClipboardPayload { Representations = representations, Source = name, SourceExecutable = path };

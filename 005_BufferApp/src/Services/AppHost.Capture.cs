@@ -6,13 +6,15 @@ internal sealed partial class AppHost
 {
     /// <summary>
     /// Stores one captured payload and reports it as accepted or deduplicated. A payload the store
-    /// refuses is reported as skipped; cancellation at shutdown stays quiet.
+    /// refuses is reported as skipped; cancellation at shutdown stays quiet. This is called on the
+    /// clipboard's thread, whose dispatcher QuiesceAsync shuts down, so the store runs on the pool
+    /// and nothing here resumes on that thread.
     /// </summary>
     private async Task CapturePayloadAsync(ClipboardPayload payload)
     {
         try
         {
-            var item = await Store.CaptureAsync(payload, RuntimeSettings.SaveAllHistory, _lifetime.Token);
+            var item = await Task.Run(() => Store.CaptureAsync(payload, RuntimeSettings.SaveAllHistory, _lifetime.Token)).ConfigureAwait(false);
             // A new item counts its first copy; a repeated copy of stored content counts more.
             Events.Emit(item.CopyCount > 1 ? "capture.deduplicated" : "capture.accepted", "success", null, new Dictionary<string, object?>
             {
