@@ -207,6 +207,7 @@ public partial class MainWindow : Window
         var merge = new RadioButton { Content = "Объединить с текущей историей", IsChecked = true, Margin = new Thickness(0, 0, 0, 4) };
         var replace = new RadioButton { Content = "Заменить историю (прежняя сохранится в резервной копии)", Margin = new Thickness(0, 0, 0, 4) };
         var saveAll = new CheckBox { Content = "Сохранить все загруженные карточки" };
+        foreach (var choice in new Control[] { merge, replace, saveAll }) choice.SetResourceReference(ForegroundProperty, "TextBrush");
         return Dialog("Загрузка истории", "Загрузить", text, merge, replace, saveAll) ? new ImportDecision(replace.IsChecked == true, saveAll.IsChecked == true) : null;
     }
 
@@ -259,7 +260,7 @@ public partial class MainWindow : Window
     private void PanelPreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape) { e.Handled = true; HidePanel("escape"); }
-        else if (e.Key == Key.Enter && !SearchBox.IsKeyboardFocused) { e.Handled = true; CardAction("paste"); }
+        else if (e.Key == Key.Enter && CardList.IsKeyboardFocusWithin) { e.Handled = true; CardAction("paste"); }
         else if (e.Key == Key.Down && SearchBox.IsKeyboardFocused && CardList.Items.Count > 0)
         {
             e.Handled = true;
@@ -339,13 +340,14 @@ public partial class MainWindow : Window
         _settings.ExcludedExecutables = ExcludedBox.Text.Split([',', ';', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         _settings.Hotkey = HotkeyBox.Text.Trim();
         _settings.NotesHotkey = NotesHotkeyBox.Text.Trim();
+        // Set first, so that a failure reported while the settings apply stays on screen.
+        ViewModel.Message = "Настройки сохранены.";
         if (_settings.AutoStart != (AutoStartBox.IsChecked == true))
         {
             _settings.AutoStart = AutoStartBox.IsChecked == true;
             ApplyAutoStart(_settings.AutoStart);
         }
         ApplySettings();
-        ViewModel.Message = "Настройки сохранены.";
     }
 
     private void ApplySettings()

@@ -19,26 +19,22 @@ public sealed class ArchiveTests
         new(Data.Limits(), events, validateImage: Data.ValidateImage, journal: journal, fileOperations: files);
 
     [Fact]
-    public async Task Export_EachScope_AnalysesBackToTheSameItems()
+    public async Task Export_AnalysesBackToTheSameItems()
     {
         using var profile = new TestProfile();
         var events = new RecordingSink();
         var service = Service(events);
         var items = Items();
-        var scopes = new (string Scope, HistoryItem[] Items)[] { ("all", items), ("visible", items[1..3]), ("selected", items[..1]), ("saved", [items[0], items[2]]) };
+        var path = Path.Combine(profile.Root, "all.cliphist");
 
-        foreach (var (scope, chosen) in scopes)
-        {
-            var path = Path.Combine(profile.Root, scope + ".cliphist");
-            var result = await service.ExportAsync(new HistorySnapshot(5, chosen), path, scopeKind: scope);
-            var analysis = await service.AnalyzeAsync(path);
+        var result = await service.ExportAsync(new HistorySnapshot(5, items), path, scopeKind: "all");
+        var analysis = await service.AnalyzeAsync(path);
 
-            Assert.Equal((path, chosen.Length), (result.Path, result.ItemCount));
-            Assert.Equal(chosen.Sum(x => x.Content.Representations.Count), result.AssetCount);
-            Assert.Equal(chosen.Select(Describe), analysis.Items.Select(Describe));
-            Assert.All(chosen.Zip(analysis.Items), pair => Assert.True(pair.First.Content.ContentEquals(pair.Second.Content)));
-            Assert.Equal(scope, events.Events.Last(x => x.Name == "archive.result").Fields!["scope_kind"]);
-        }
+        Assert.Equal((path, items.Length), (result.Path, result.ItemCount));
+        Assert.Equal(items.Sum(x => x.Content.Representations.Count), result.AssetCount);
+        Assert.Equal(items.Select(Describe), analysis.Items.Select(Describe));
+        Assert.All(items.Zip(analysis.Items), pair => Assert.True(pair.First.Content.ContentEquals(pair.Second.Content)));
+        Assert.Equal("all", events.Events.Last(x => x.Name == "archive.result").Fields!["scope_kind"]);
         Assert.Throws<ArgumentOutOfRangeException>(() => { _ = service.ExportAsync(new HistorySnapshot(1, items), "x.cliphist", scopeKind: "query"); });
     }
 

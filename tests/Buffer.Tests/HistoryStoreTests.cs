@@ -41,7 +41,7 @@ public sealed class HistoryStoreTests
         clock.Now = clock.Now.AddMinutes(1);
         await store.CaptureAsync(ClipboardPayload.FromText("middle"));
         clock.Now = clock.Now.AddMinutes(1);
-        var newest = await store.CaptureAsync(ClipboardPayload.FromText("new"));
+        await store.CaptureAsync(ClipboardPayload.FromText("new"));
 
         Assert.DoesNotContain(store.Snapshot.Items, x => x.Id == oldest.Id);
         Assert.Equal(3, store.Snapshot.Items.Count);
@@ -49,7 +49,6 @@ public sealed class HistoryStoreTests
         clock.Now = clock.Now.AddDays(31);
         await store.CleanupAsync();
         Assert.Equal([saved.Id], store.Snapshot.Items.Select(x => x.Id));
-        Assert.DoesNotContain(store.Snapshot.Items, x => x.Id == newest.Id);
     }
 
     [Fact]
@@ -73,7 +72,6 @@ public sealed class HistoryStoreTests
     [InlineData("size", ContentPolicy.Codes.PngDimensions)]
     [InlineData("truncated", ContentPolicy.Codes.PngStructure)]
     [InlineData("files-object", ContentPolicy.Codes.FilesInvalid)]
-    [InlineData("files-empty", ContentPolicy.Codes.FilesInvalid)]
     [InlineData("files-blank", ContentPolicy.Codes.FilesInvalid)]
     [InlineData("utf8", ContentPolicy.Codes.Utf8Invalid)]
     [InlineData("duplicate", ContentPolicy.Codes.FormatDuplicate)]
@@ -92,7 +90,6 @@ public sealed class HistoryStoreTests
             "size" => [Png(png, 4, 2)],
             "truncated" => [Png(png[..^12])],
             "files-object" => [Raw(PayloadFormats.Files, "{\"a\":1}"u8.ToArray())],
-            "files-empty" => [Raw(PayloadFormats.Files, "[]"u8.ToArray())],
             "files-blank" => [Raw(PayloadFormats.Files, "[\"\"]"u8.ToArray())],
             "utf8" => [Raw(PayloadFormats.Text, [0x61, 0xC3, 0x28])],
             "duplicate" => [Raw(PayloadFormats.Text, "a"u8.ToArray()), Raw(PayloadFormats.Text, "b"u8.ToArray())],

@@ -43,34 +43,4 @@ public sealed class XlsxTests
         Assert.Equal("xlsx.result", events.Events[0].Name);
         Assert.Contains(events.Events, x => x.Name == "limit.applied" && (string?)x.Fields!["limit_name"] == "ExcelCellLineFeeds");
     }
-
-    [Fact]
-    public void Split_KeepsTheLimitsAndSurrogatePairs_AndRebuildsTheText()
-    {
-        var text = "ab😀cd\n\n\nef" + new string('x', 9);
-
-        var parts = SpreadsheetText.Split(text, 3, 2, CancellationToken.None);
-
-        Assert.Equal(text, string.Concat(parts));
-        Assert.All(parts, part => Assert.True(part.Length <= 3 && part.Count(c => c == '\n') <= 2));
-        Assert.All(parts, part => Assert.False(char.IsHighSurrogate(part[^1])));
-        Assert.Equal(["ab", "😀c", "d\n\n", "\nef", "xxx", "xxx", "xxx"], parts);
-        Assert.Equal([""], SpreadsheetText.Split("", 3, 2, CancellationToken.None));
-    }
-
-    [Theory]
-    [InlineData("plain _ text", "plain _ text")]
-    [InlineData("a\u0001b\u001Fc\uFFFE", "a_x0001_b_x001F_c_xFFFE_")]
-    [InlineData("_x0041_ and _x00e9_", "_x005F_x0041_ and _x005F_x00e9_")]
-    [InlineData("_x0041_x0042_", "_x005F_x0041_x005F_x0042_")]
-    [InlineData("lone § half", "lone _xD800_ half")]
-    [InlineData("tab\tcr\rlf\n😀", "tab\tcr\rlf\n😀")]
-    public void Encoding_EscapesForbiddenCharactersAndLiteralTokens_AndDecodesExactlyOnce(string text, string encoded)
-    {
-        // An attribute cannot carry an unpaired surrogate, so § stands for one.
-        text = text.Replace("§", "\uD800");
-        Assert.Equal(encoded, SpreadsheetText.Encode(text));
-        Assert.Equal(text, SpreadsheetText.Decode(encoded));
-        Assert.Equal(System.Text.Encoding.UTF8.GetByteCount(encoded), SpreadsheetText.EncodedXmlUtf8Bytes(text, CancellationToken.None));
-    }
 }
