@@ -1,4 +1,3 @@
-using System.Text;
 using Buffer.Core;
 
 namespace Buffer.Tests;

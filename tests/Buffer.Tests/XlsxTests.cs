@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using Buffer.Core;
 using Buffer.Transfer;
-using Buffer.Transfer.Packaging;
 using Buffer.Transfer.Probe;
 
 namespace Buffer.Tests;
