@@ -192,6 +192,8 @@ public sealed class ProtectedExportJournal
             while (reader.Read()) if (reader.TokenType == JsonTokenType.StartObject && reader.CurrentDepth == 2 && ++entries > _maximumEntries) throw new TransferException("journal.limit_exceeded");
             var state = JsonSerializer.Deserialize<State>(data, Json) ?? throw new TransferException("journal.invalid");
             if (state.Version != 1 || state.Entries is null || state.Entries.Count > _maximumEntries || state.Entries.Any(entry => entry is null || entry.OperationId == Guid.Empty || string.IsNullOrWhiteSpace(entry.Path) || entry.CreationTimeUtcTicks <= 0 || (entry.CompletedPath is not null && (!Path.IsPathFullyQualified(entry.CompletedPath) || entry.CompletedAtUtc is null))) || state.Entries.Select(entry => entry.OperationId).Distinct().Count() != state.Entries.Count) throw new TransferException("journal.invalid");
+            // A failure recorded only in memory is kept and written with the next journal.
+            state.IndexIsComplete &= IsIndexComplete;
             IsIndexComplete = state.IndexIsComplete;
             return state;
         }

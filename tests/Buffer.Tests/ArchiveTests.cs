@@ -127,6 +127,30 @@ public sealed class ArchiveTests
         Assert.Empty(SensitiveFiles(profile.Root));
     }
 
+    [Fact]
+    public async Task Journal_WhoseCompletionFailed_StaysIncompleteAfterALaterRead()
+    {
+        using var profile = new TestProfile();
+        using var hooks = new Buffer.Core.Diagnostics.TestHooks();
+        var journal = new ProtectedExportJournal(profile.Root, profile.Protector, Data.Limits());
+        var service = new ArchiveService(Data.Limits(), hooks: hooks, validateImage: Data.ValidateImage, journal: journal);
+        var first = Path.Combine(profile.Root, "first.cliphist");
+        await service.ExportAsync(new HistorySnapshot(1, Items()[..1]), first);
+        var earlier = File.ReadAllBytes(journal.JournalPath);
+
+        // While the second export waits to be placed, the journal goes back to a copy without its
+        // pending entry, so completing that export fails.
+        hooks.Hold("export.before_replace");
+        var second = service.ExportAsync(new HistorySnapshot(1, Items()[..1]), Path.Combine(profile.Root, "second.cliphist"));
+        await hooks.WaitUntilEnteredAsync("export.before_replace");
+        File.WriteAllBytes(journal.JournalPath, earlier);
+        hooks.Release("export.before_replace");
+
+        Assert.Equal("journal.write_failed", (await second).WarningCode);
+        Assert.Equal([first], journal.ReadKnownExports());
+        Assert.False(journal.IsIndexComplete);
+    }
+
     private static IEnumerable<string> SensitiveFiles(string root) =>
         Buffer.Core.Diagnostics.SensitiveDataAudit.FindLeaks([Path.Combine(root, ProtectedExportJournal.FileName)], ["history.cliphist"]).Select(x => x.FileName);
 
