@@ -48,9 +48,9 @@ using(var crypto=new LibraryCryptography(_root,_userProtector))using(var reposit
 // Deleting the journal commits the restore. The reported count and the returned snapshot include
 // unsaved items too.
 File.Delete(Path.Combine(_root,JournalFileName));writeStarted=false;TryRemoveEmpty(staging);_events.Emit("library.recovered","success",null,new Dictionary<string,object?>{["recovery_kind"]="backup",["restored_count"]=document.Snapshot.Items.Count});return new HistorySnapshot(document.Snapshot.Version,document.Snapshot.Items.Select(x=>x.DeepCopy()).ToArray());}
-catch{if(writeStarted)RollbackPendingCore();throw;}
+catch{if(writeStarted)RollbackPendingCore();else foreach(var name in OwnedNames){if(File.Exists(Path.Combine(original,name)))File.Delete(Path.Combine(original,name));}throw;}
 finally{if(!File.Exists(Path.Combine(_root,JournalFileName))){
-// Failure before replacement is cleaned here; after the journal, only rollback/completion may touch pending directories.
+// Failure before replacement is cleaned here, the original copies by the catch above; after the journal, only rollback/completion may touch pending directories.
 foreach(var name in OwnedNames){if(File.Exists(Path.Combine(staging,name)))File.Delete(Path.Combine(staging,name));}TryRemoveEmpty(staging);TryRemoveEmpty(original);}}}
 /// <summary>
 /// The path must sit inside Backups and be named snapshot.backup. The encrypted size is checked
