@@ -89,10 +89,16 @@ public partial class App : Application
                     }
                     catch (Exception ex)
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(Options.ProbeReport)!);
-                        // The failure report holds only the exception type name and is written
-                        // without indentation.
-                        File.WriteAllText(Options.ProbeReport, JsonSerializer.Serialize(new { scenario = "wpf_startup", status = "failed", failure = ex.GetType().Name }));
+                        try
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(Options.ProbeReport)!);
+                            // The failure report holds only the exception type name and is written
+                            // without indentation.
+                            File.WriteAllText(Options.ProbeReport, JsonSerializer.Serialize(new { scenario = "wpf_startup", status = "failed", failure = ex.GetType().Name }));
+                        }
+                        catch (Exception reportException) when (reportException is IOException or UnauthorizedAccessException)
+                        {
+                        }
                         window.ExitApplication(4, true);
                     }
                 };
@@ -181,12 +187,13 @@ public partial class App : Application
     {
         if (_window is null) return new UiActionResult(false, "Окно ещё не готово.", false, "operation.not_ready");
         // The busy flag set by recover and purge rejects every action, including another recover
-        // or purge, until that one finishes.
+        // or purge, until that one finishes. It is set here, before either awaits its candidate
+        // list or dialog.
         if (_window.IsProfileBusy) return new UiActionResult(false, "Подождите завершения обслуживания профиля.", false, "operation.busy");
         if (request.Action is "recover" or "recoveryRestore")
-            return await RecoverAsync(request);
+            try { _window.IsProfileBusy = true; return await RecoverAsync(request); } finally { _window.IsProfileBusy = false; }
         if (request.Action is "purge" or "purge_local")
-            return await PurgeAsync(request);
+            try { _window.IsProfileBusy = true; return await PurgeAsync(request); } finally { _window.IsProfileBusy = false; }
         // This branch runs only while no host exists. It writes a report from bootstrap events,
         // with -1 in place of library counts.
         if (request.Action == "diagnostics" && _host is null && _bootstrapEvents is not null && !string.IsNullOrWhiteSpace(request.Value))
