@@ -224,7 +224,7 @@ public partial class App : Application
         else candidate = _window.ChooseRecovery(candidates);
         if (candidate is null) return new UiActionResult(false, "Восстановление отменено или пригодная копия не найдена.", false, "recovery.not_selected");
         HistorySnapshot? pre = _host?.IsReady == true ? _host.Snapshot : null; HistorySnapshot? restored = null; RecoveryBackupInfo? safetyBackup = null;
-        _window.IsProfileBusy = true; _window.IsEnabled = false;
+        _window.IsEnabled = false;
         try
         {
             if (_host is not null)
@@ -295,7 +295,7 @@ public partial class App : Application
             }
             return new UiActionResult(false, "Восстановление не завершено. Исходные файлы и пригодные копии сохранены. Код: recovery.failed", false, "recovery.failed");
         }
-        finally { _window.IsProfileBusy = false; _window.IsEnabled = true; _testController?.UpdateReady(); }
+        finally { _window.IsEnabled = true; _testController?.UpdateReady(); }
     }
     private async Task<UiActionResult> PurgeAsync(UiActionRequest request)
     {
@@ -327,7 +327,7 @@ public partial class App : Application
         {
             return new UiActionResult(false, "Удаление отменено.", false, "operation.cancelled");
         }
-        _window.IsProfileBusy = true; _window.IsEnabled = false;
+        _window.IsEnabled = false;
         try
         {
             // Activity is stopped, transfer files are cleaned up and the host is released before
@@ -345,7 +345,7 @@ public partial class App : Application
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         { return new UiActionResult(false, "Удаление не завершено. Код: purge.failed", false, "purge.failed"); }
-        finally { _window.IsProfileBusy = false; _window.IsEnabled = true; }
+        finally { _window.IsEnabled = true; }
     }
 
     /// <summary>
