@@ -96,9 +96,8 @@ public sealed class ProtectedRecoveryBackup
             byte[] plain=Array.Empty<byte>();
             try
             {
-                IDataProtector protector=_protector;
                 byte[] protectedBytes=await File.ReadAllBytesAsync(path,cancellationToken).ConfigureAwait(false);
-                plain=protector.Unprotect(protectedBytes);
+                plain=_protector.Unprotect(protectedBytes);
                 if(plain.Length>_limits.MaxArchiveExpandedBytes) throw new TransferException("archive.limit_exceeded");
                 // The raw scan bounds item and representation counts before any objects are
                 // deserialized.
@@ -125,7 +124,7 @@ public sealed class ProtectedRecoveryBackup
         while(reader.Read())
         {
             if(reader.TokenType==JsonTokenType.PropertyName)
-            { if(reader.CurrentDepth==1){if(reader.ValueSpan.Length>16||!names.Add(reader.GetString()!)) throw new TransferException("archive.invalid");} next=reader.ValueTextEquals("Items")?true:reader.ValueTextEquals("Representations")?(bool?)null:false;}
+            { if(reader.CurrentDepth==1){if(reader.ValueSpan.Length>16||!names.Add(reader.GetString()!)) throw new TransferException("archive.invalid");} next=reader.ValueTextEquals("Items")?true:reader.ValueTextEquals("Representations")?null:false;}
             else if(reader.TokenType==JsonTokenType.StartArray)
             { if(next==true) items=reader.CurrentDepth; if(next==null){links=reader.CurrentDepth;linkCount=0;} next=false;}
             else if(reader.TokenType==JsonTokenType.StartObject)

@@ -80,7 +80,7 @@ internal static class TransferValidation
                 ContentPolicy.Validate(item.Content, limits);
                 // Checked arithmetic makes an overflowing size sum throw instead of wrapping to a
                 // small value that would pass the limit checks below.
-                long itemBytes = checked(checked(checked(item.Content.ByteCount + Utf8.GetByteCount(item.Title)) + Utf8.GetByteCount(item.Content.Source ?? "")) + Utf8.GetByteCount(item.Content.SourceExecutable ?? ""));
+                long itemBytes = checked(item.Content.ByteCount + Utf8.GetByteCount(item.Title) + Utf8.GetByteCount(item.Content.Source ?? "") + Utf8.GetByteCount(item.Content.SourceExecutable ?? ""));
                 // The budget is checked as a subtraction so that expanded + itemBytes is never
                 // computed and cannot overflow. With a 100-byte budget and 70 already used, a
                 // 40-byte item fails because 40 > 30.
@@ -155,8 +155,7 @@ public sealed class XlsxExporter
         // FilePaths is used only when a file-list representation is present.
         if (!item.Content.Representations.Any(value => value.Format == "application/x-file-list"))
         {
-            string[] emptyFiles = [];
-            files = emptyFiles;
+            files = [];
         }
         else
         {

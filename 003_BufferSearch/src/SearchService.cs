@@ -100,8 +100,7 @@ public sealed class SearchService
                 continue;
             if (filter.Source is not null && !string.Equals(item.Content.Source, filter.Source, StringComparison.OrdinalIgnoreCase))
                 continue;
-            var timestamp = item.LastCopiedAt;
-            if (filter.Since is { } since && timestamp < since)
+            if (filter.Since is { } since && item.LastCopiedAt < since)
                 continue;
             var rank = Rank(row, q, alternate, options);
             if (rank >= 0)

@@ -317,7 +317,7 @@ public partial class App : Application
             transferFilesComplete = false;
         }
         // Without a host, purge events go to the bootstrap log.
-        var maintenance = new LibraryMaintenance(Options.ProfileRoot, _limits, (IEventSink?)_host?.Events ?? _bootstrapEvents);
+        var maintenance = new LibraryMaintenance(Options.ProfileRoot, _limits, _host?.Events ?? _bootstrapEvents);
         var plan = maintenance.PlanPurge(transfers);
         if (Options.TestControls)
         {

@@ -134,7 +134,7 @@ public static class ClipboardNative
                 if (!formats.Contains(flag)) return null; nint memory = GetClipboardData(flag);
                 // A flag that is listed but unreadable or shorter than 4 bytes counts as false;
                 // null means the flag is absent.
-                if (memory == 0 || GlobalSize(memory) < (nuint)4) return false; nint source = GlobalLock(memory);
+                if (memory == 0 || GlobalSize(memory) < 4) return false; nint source = GlobalLock(memory);
                 if (source == 0) throw new Win32Exception(Marshal.GetLastWin32Error());
                 try { return Marshal.ReadInt32(source) != 0; } finally { GlobalUnlock(memory); }
             }

@@ -25,6 +25,6 @@ internal static partial class FileAvailabilityProbe
                     : "unchecked";
                 result.Add(new FileAvailability(path, status));
             }
-            return (IReadOnlyList<FileAvailability>)result;
+            return result;
         }, token);
 }
