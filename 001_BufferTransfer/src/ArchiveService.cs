@@ -72,15 +72,15 @@ public sealed class ArchiveService
                 // keeps the comparison from overflowing. The limit covers the manifest and all
                 // assets together.
                 if (assets.Sum(asset => (long)asset.Data.Length) > _limits.MaxArchiveExpandedBytes - manifest.Length) throw new TransferException("archive.limit_exceeded");
-                (string Path, bool AtomicUnsupported, string Strength) written = await _atomic.WriteAsync(path, async (stream, token) =>
+                (string Path, bool AtomicFallback, string? CleanupWarning) written = await _atomic.WriteAsync(path, async (stream, token) =>
                 {
                     using ZipArchive archive = new(stream, ZipArchiveMode.Create, leaveOpen: true);
                     await WriteEntry(archive, "manifest.json", manifest, token).ConfigureAwait(false);
                     for (int index = 0; index < assets.Count; index++) { token.ThrowIfCancellationRequested(); await WriteEntry(archive, assets[index].Name, assets[index].Data, token).ConfigureAwait(false); progress?.Report(new TransferProgress("write", index + 1, assets.Count)); }
                 }, FinalizeAsync, cancellationToken).ConfigureAwait(false);
                 long bytes = new FileInfo(written.Path).Length;
-                EmitResult("archive.result", "success", written.AtomicUnsupported ? "archive.atomic_unsupported" : null, summary.ItemCount, summary.AssetCount, bytes, scopeKind);
-                return new TransferExportResult(written.Path, summary.ItemCount, summary.AssetCount, bytes, written.AtomicUnsupported, written.Strength);
+                EmitResult("archive.result", "success", written.AtomicFallback ? "archive.atomic_unsupported" : null, summary.ItemCount, summary.AssetCount, bytes, scopeKind);
+                return new TransferExportResult(written.Path, summary.ItemCount, summary.AssetCount, bytes, written.AtomicFallback, written.CleanupWarning);
             }
             catch (Exception exception)
             {

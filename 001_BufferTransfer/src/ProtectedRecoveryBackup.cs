@@ -119,18 +119,18 @@ public sealed class ProtectedRecoveryBackup
         var reader=new Utf8JsonReader(json,new JsonReaderOptions{MaxDepth=16});
         var names=new HashSet<string>(StringComparer.Ordinal);
         // next is true after "Items", null after "Representations" and false otherwise. items and
-        // links hold the depth of the open array, or -1.
-        int items=-1,links=-1,itemCount=0,linkCount=0;bool? next=false;
+        // representations hold the depth of the open array, or -1.
+        int items=-1,representations=-1,itemCount=0,representationCount=0;bool? next=false;
         while(reader.Read())
         {
             if(reader.TokenType==JsonTokenType.PropertyName)
             { if(reader.CurrentDepth==1){if(reader.ValueSpan.Length>16||!names.Add(reader.GetString()!)) throw new TransferException("archive.invalid");} next=reader.ValueTextEquals("Items")?true:reader.ValueTextEquals("Representations")?null:false;}
             else if(reader.TokenType==JsonTokenType.StartArray)
-            { if(next==true) items=reader.CurrentDepth; if(next==null){links=reader.CurrentDepth;linkCount=0;} next=false;}
+            { if(next==true) items=reader.CurrentDepth; if(next==null){representations=reader.CurrentDepth;representationCount=0;} next=false;}
             else if(reader.TokenType==JsonTokenType.StartObject)
-            { if(items>=0&&reader.CurrentDepth==items+1){ if(++itemCount>_limits.MaxCards) throw new TransferException("archive.limit_exceeded");} if(links>=0&&reader.CurrentDepth==links+1){ if(++linkCount>5) throw new TransferException("archive.limit_exceeded");}}
+            { if(items>=0&&reader.CurrentDepth==items+1){ if(++itemCount>_limits.MaxCards) throw new TransferException("archive.limit_exceeded");} if(representations>=0&&reader.CurrentDepth==representations+1){ if(++representationCount>5) throw new TransferException("archive.limit_exceeded");}}
             else if(reader.TokenType==JsonTokenType.EndArray)
-            { if(reader.CurrentDepth==items) items=-1; if(reader.CurrentDepth==links) links=-1;} 
+            { if(reader.CurrentDepth==items) items=-1; if(reader.CurrentDepth==representations) representations=-1;} 
             else next=false;
         }
         // The top level must hold exactly these four names, each unique and at most 16 bytes.

@@ -373,15 +373,15 @@ public sealed partial class HistoryStore
             HistoryItem item = items[i];
             // A cached fingerprint is reused only while the item still holds the same payload
             // instance. Any record copy with new Content recomputes it.
-            if (!_fingerprints.TryGetValue(item.Id, out (ClipboardPayload, string) cached)
-                || !ReferenceEquals(cached.Item1, item.Content))
+            if (!_fingerprints.TryGetValue(item.Id, out (ClipboardPayload Content, string Fingerprint) cached)
+                || !ReferenceEquals(cached.Content, item.Content))
             {
                 cached = (item.Content, item.Content.Fingerprint);
                 _fingerprints[item.Id] = cached;
             }
             // The fingerprint match is only a cheap filter; ContentEquals confirms it, so two
             // payloads whose fingerprints collide are never merged.
-            if (cached.Item2 == fingerprint && item.Content.ContentEquals(content)) return i;
+            if (cached.Fingerprint == fingerprint && item.Content.ContentEquals(content)) return i;
         }
         return -1;
     }
