@@ -34,7 +34,7 @@ public partial class NotesWindow : Window
         // The note being edited always passes the filter, so it stays listed and selected even
         // when the search text doesn't match it. An empty or whitespace query shows every note.
         _view.Filter = x => x is NoteListItem item && (item.Id == _currentId || SearchBox.Text.Trim() is not { Length: > 0 } query || item.Text.Contains(query, System.StringComparison.CurrentCultureIgnoreCase));
-        NotesList.ItemsSource = _view; EditorBox.MaxLength = 200000;
+        NotesList.ItemsSource = _view; EditorBox.MaxLength = NoteStore.MaxNoteChars;
         // This constructor starts the timer, so Stop keeps it from ticking before any edit. Each
         // edit restarts it, so a save runs only after 700 ms without typing.
         _saveTimer = new(System.TimeSpan.FromMilliseconds(700), System.Windows.Threading.DispatcherPriority.Background, async (_, _) => await FlushAsync(), Dispatcher); _saveTimer.Stop();
@@ -103,7 +103,7 @@ public partial class NotesWindow : Window
         Note? saved;
         try { saved = _store.Upsert(_currentId, EditorBox.Text); }
         catch (HistoryOperationException exception) when (exception.Code == "notes.limit_reached")
-        { SetStatus($"Достигнут предел: {5000:N0} заметок. Удалите ненужные, чтобы сохранить новую.", true); return; }
+        { SetStatus($"Достигнут предел: {NoteStore.MaxNotes:N0} заметок. Удалите ненужные, чтобы сохранить новую.", true); return; }
         var item = _items.FirstOrDefault(x => x.Id == _currentId);
         _switching = true; try
         {
