@@ -3,10 +3,9 @@ using Buffer.Core;
 namespace Buffer.Windows;
 public sealed class DpapiDataProtector : IDataProtector
 {
-    private readonly LocalProtector _native=new();
     /// <summary>
-    /// Both directions go through the one LocalProtector held by this instance.
+    /// DPAPI for the current Windows user: only this user on this machine can unprotect the bytes.
     /// </summary>
-    public byte[] Protect(byte[] plaintext)=>_native.Protect(plaintext);
-    public byte[] Unprotect(byte[] ciphertext)=>_native.Unprotect(ciphertext);
+    public byte[] Protect(byte[] plaintext)=>ProtectedData.Protect(plaintext,null,DataProtectionScope.CurrentUser);
+    public byte[] Unprotect(byte[] ciphertext)=>ProtectedData.Unprotect(ciphertext,null,DataProtectionScope.CurrentUser);
 }

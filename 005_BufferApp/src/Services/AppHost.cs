@@ -64,7 +64,7 @@ internal sealed partial class AppHost : IDisposable
         Hooks = options.TestControls ? new TestHooks() : null;
         if (Hooks is not null) Hooks.AllowedSourceExecutable = options.FixtureSourceExe;
         _runtimeSettings = window.RuntimeSettings;
-        _cryptography = new LibraryCryptography(options.ProfileRoot, new UserDataProtector());
+        _cryptography = new LibraryCryptography(options.ProfileRoot, new DpapiDataProtector());
         _repository = new LibraryRepository(options.ProfileRoot, _cryptography, Limits, Events, Hooks);
         Store = new HistoryStore(_repository, Limits, new PolicyEvents(Events, () =>
         {
@@ -486,13 +486,6 @@ internal sealed partial class AppHost : IDisposable
         Directory.CreateDirectory(profileRoot);
         File.WriteAllText(path, JsonSerializer.Serialize(limits, new JsonSerializerOptions { WriteIndented = true }));
         return limits;
-    }
-
-    private sealed class UserDataProtector : IDataProtector
-    {
-        private readonly LocalProtector _protector = new();
-        public byte[] Protect(byte[] value) => _protector.Protect(value);
-        public byte[] Unprotect(byte[] value) => _protector.Unprotect(value);
     }
 
     /// <summary>
